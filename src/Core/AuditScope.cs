@@ -1,0 +1,20 @@
+using Mitevex.Core.Auditing.Contracts;
+
+namespace Mitevex.Core.Auditing.Core;
+
+/// <summary>
+/// ICU2: Scope для сущности аудита (using блок)
+/// </summary>
+internal class AuditScope : IDisposable
+{
+    private bool _disposed;
+
+    public void Dispose()
+    {
+        if (!_disposed)
+        {
+            AuditContext.Current = null;
+            _disposed = true;
+        }
+    }
+}
