@@ -72,28 +72,6 @@ public static class AuditContext
         }
     }
 
-    private static Guid GetOrCreateCorrelationId(HttpContext? httpContext)
-    {
-        if (httpContext?.TraceIdentifier != null)
-        {
-            if (Guid.TryParse(httpContext.TraceIdentifier, out var correlationId))
-                return correlationId;
-            
-            // Если TraceIdentifier не является Guid, генерируем детерминированный Guid из строки
-            return GenerateGuidFromString(httpContext.TraceIdentifier);
-        }
-
-        // Генерируем новый CorrelationId
-        return Guid.NewGuid();
-    }
-
-    private static Guid GenerateGuidFromString(string input)
-    {
-        using var md5 = MD5.Create();
-        var hash = md5.ComputeHash(Encoding.UTF8.GetBytes(input));
-        return new Guid(hash);
-    }
-
     public static IDisposable BeginScope(string action, object parameters)
     {
         Dictionary<string, object>? dictionary = null;

@@ -1,0 +1,9 @@
+namespace Mitevex.Core.Auditing.Contracts;
+
+/// <summary>
+/// Тип аудита
+/// </summary>
+public enum AuditType
+{
+    SystemAction
+}

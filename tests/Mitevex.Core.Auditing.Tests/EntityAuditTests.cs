@@ -1,0 +1,137 @@
+using System.Security.Claims;
+using Mitevex.Core.Auditing.Contracts;
+using Mitevex.Core.Auditing.Core;
+using static Mitevex.Core.Auditing.Tests.AuditFixture;
+
+namespace Mitevex.Core.Auditing.Tests;
+
+public class EntityAuditTests
+{
+    [Fact]
+    public async Task CreateUpdateDelete_GiveEntriesWithBeforeAndAfterValues()
+    {
+        using var fixture = new AuditFixture();
+        var order = new Order { Title = "First", Note = "a" };
+        fixture.Db.Orders.Add(order);
+        await fixture.Db.SaveChangesAsync();
+        order.Note = "b";
+        await fixture.Db.SaveChangesAsync();
+        fixture.Db.Orders.Remove(order);
+        await fixture.Db.SaveChangesAsync();
+
+        var entries = await fixture.PublishedAsync();
+
+        Assert.All(entries, e => Assert.Equal(("Order", "1", "First", "Entity"), (e.EntityType, e.EntityId, e.EntityTitle, e.Source)));
+        var create = Assert.Single(entries, e => e.Action == "Create");
+        Assert.Equal("a", Value(create.Context.AfterEntity, "Note"));
+        Assert.Null(create.Context.BeforeEntity);
+        var update = Assert.Single(entries, e => e.Action == "Update");
+        Assert.Equal(("a", "b"), (Value(update.Context.BeforeEntity, "Note"), Value(update.Context.AfterEntity, "Note")));
+        Assert.Equal("<absent>", Value(update.Context.AfterEntity, "Title"));
+        var delete = Assert.Single(entries, e => e.Action == "Delete");
+        Assert.Equal("b", Value(delete.Context.BeforeEntity, "Note"));
+        Assert.Null(delete.Context.AfterEntity);
+    }
+
+    [Theory]
+    [InlineData(Attach.AddEntityAuditInterceptor)]
+    [InlineData(Attach.AddEntityAuditToDbContext)]
+    [InlineData(Attach.AddDbContextWithAudit)]
+    public async Task EachWayOfAttachingTheInterceptor_AuditsASave(Attach attach)
+    {
+        using var fixture = new AuditFixture(attach: attach);
+        fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+        await fixture.Db.SaveChangesAsync();
+
+        var entry = Assert.Single(await fixture.PublishedAsync());
+        Assert.Equal(("Create", "Customer", "Alice"), (entry.Action, entry.EntityType, entry.EntityTitle));
+    }
+
+    [Fact]
+    public async Task IgnoreRules_LeaveOutEntitiesAndProperties()
+    {
+        using var fixture = new AuditFixture(o =>
+        {
+            o.GlobalIgnoredProperties.Add("Note");
+            o.IgnoredProperties["Order"] = ["Comment"];
+        });
+        fixture.Db.Drafts.Add(new Draft { Title = "hidden" });
+        fixture.Db.Orders.Add(new Order { Title = "T", Internal = "i", Note = "n", Comment = "c" });
+        await fixture.Db.SaveChangesAsync();
+
+        var entry = Assert.Single(await fixture.PublishedAsync());
+        Assert.Equal("Order", entry.EntityType);
+        Assert.Equal("T", Value(entry.Context.AfterEntity, "Title"));
+        foreach (var ignored in new[] { "Internal", "Note", "Comment" })
+            Assert.Equal("<absent>", Value(entry.Context.AfterEntity, ignored));
+    }
+
+    [Fact]
+    public async Task AuditedEntities_IsActiveAndExcludedActions_DecideWhatIsWritten()
+    {
+        using (var fixture = new AuditFixture(o => { o.AuditAllEntities = false; o.AuditedEntities.Add("customer"); }))
+        {
+            fixture.Db.Orders.Add(new Order { Title = "T" });
+            fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+            await fixture.Db.SaveChangesAsync();
+            Assert.Equal("Customer", Assert.Single(await fixture.PublishedAsync()).EntityType);
+        }
+
+        using (var fixture = new AuditFixture(o => o.IsActive = false))
+        {
+            fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+            await fixture.Db.SaveChangesAsync();
+            Assert.Empty(await fixture.PublishedAsync());
+        }
+
+        using (var fixture = new AuditFixture(o => o.ExcludedActions.Add("Import")))
+        {
+            using (AuditContext.BeginScope("Import"))
+            {
+                fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+                await fixture.Db.SaveChangesAsync();
+            }
+            fixture.Db.Customers.Add(new Customer { Name = "Bob" });
+            await fixture.Db.SaveChangesAsync();
+            Assert.Equal("Bob", Assert.Single(await fixture.PublishedAsync()).EntityTitle);
+        }
+    }
+
+    [Fact]
+    public async Task DisplayNameMappingAndAttribute_WriteTheNameBesideTheId()
+    {
+        using var fixture = new AuditFixture(o => o.AddDisplayNameMapping<Order>(x => x.CustomerId, typeof(Customer)));
+        fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+        await fixture.Db.SaveChangesAsync();
+        fixture.Db.Orders.Add(new Order { Title = "T", CustomerId = 1, ManagerId = 1 });
+        await fixture.Db.SaveChangesAsync();
+
+        var entry = Assert.Single(await fixture.PublishedAsync(), e => e.EntityType == "Order");
+        Assert.Equal("1 (\"Alice\")", Value(entry.Context.AfterEntity, "CustomerId"));
+        Assert.Equal("1 (\"Alice\")", Value(entry.Context.AfterEntity, "ManagerId"));
+    }
+
+    [Fact]
+    public async Task SensitiveProperty_IsMasked()
+    {
+        using var fixture = new AuditFixture();
+        fixture.Db.Orders.Add(new Order { Title = "T", Password = "hunter2" });
+        await fixture.Db.SaveChangesAsync();
+
+        Assert.Equal("****", Value(Assert.Single(await fixture.PublishedAsync()).Context.AfterEntity, "Password"));
+    }
+
+    [Fact]
+    public async Task AuthenticatedUser_BecomesTheSubject()
+    {
+        using var fixture = new AuditFixture();
+        var userId = Guid.NewGuid();
+        fixture.HttpContext.User = new ClaimsPrincipal(new ClaimsIdentity(
+            [new Claim("user_id", userId.ToString()), new Claim("name", "alice")], "test"));
+        fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+        await fixture.Db.SaveChangesAsync();
+
+        var entry = Assert.Single(await fixture.PublishedAsync());
+        Assert.Equal((userId, "alice"), (entry.SubjectId, entry.SubjectTitle));
+    }
+}
