@@ -23,8 +23,8 @@ public static class AuditContext
 
     public static IDisposable BeginScope(string action, Dictionary<string, object>? parameters = null, HttpContext? httpContext = null, string? businessEntity = null, HttpContextInfo? httpContextInfo = null, EntityAuditMode entityAuditMode = EntityAuditMode.Both)
     {
-        // Setting Current replaces any outer scope without keeping it, so nested scopes do not
-        // restore the outer one on their own.
+        // The scope keeps the outer context and gives it back when it ends.
+        var outer = Current;
         Current = new AuditContextData
         {
             Action = action,
@@ -36,7 +36,7 @@ public static class AuditContext
             EntityAuditMode = entityAuditMode
         };
 
-        return new AuditScope();
+        return new AuditScope(outer);
     }
 
     public static void SetSubject(Guid subjectId, string? subjectTitle = null)

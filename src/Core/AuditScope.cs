@@ -5,7 +5,7 @@ namespace Mitevex.Core.Auditing.Core;
 /// <summary>
 /// ICU2: Scope для сущности аудита (using блок)
 /// </summary>
-internal class AuditScope : IDisposable
+internal class AuditScope(AuditContextData? outer) : IDisposable
 {
     private bool _disposed;
 
@@ -13,7 +13,7 @@ internal class AuditScope : IDisposable
     {
         if (!_disposed)
         {
-            AuditContext.Current = null;
+            AuditContext.Current = outer;
             _disposed = true;
         }
     }

@@ -148,8 +148,8 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
 
         var auditEntry = new AuditEntry
         {
-            SubjectId = Guid.Empty,
-            SubjectTitle = string.Empty,
+            SubjectId = currentContext?.SubjectId ?? Guid.Empty,
+            SubjectTitle = currentContext?.SubjectTitle ?? string.Empty,
             EntityId = entityId,
             EntityType = entityType.Name,
             EntityTitle = entityTitle,
@@ -368,14 +368,12 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
             else if (originalValue == null && currentValue != null && !IsPrimitiveType(currentValue.GetType()))
             {
                 before[propName] = null!;
-                // This flattens without the property-name prefix, unlike the both-sides branch, so
-                // keys here differ in shape.
-                var flatCurrent = ObjectFlattener.Flatten(currentValue);
+                var flatCurrent = ObjectFlattener.Flatten(currentValue, propName);
                 foreach (var kvp in flatCurrent) after[kvp.Key] = kvp.Value;
             }
             else if (originalValue != null && currentValue == null && !IsPrimitiveType(originalValue.GetType()))
             {
-                var flatOriginal = ObjectFlattener.Flatten(originalValue);
+                var flatOriginal = ObjectFlattener.Flatten(originalValue, propName);
                 foreach (var kvp in flatOriginal) before[kvp.Key] = kvp.Value;
                 after[propName] = null!;
             }

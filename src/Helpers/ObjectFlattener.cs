@@ -72,9 +72,7 @@ public static class ObjectFlattener
             try
             {
                 var value = prop.GetValue(obj);
-                // Property keys ignore the prefix argument, so nested results carry only the
-                // property name, not the full path.
-                var key = prop.Name;
+                var key = string.IsNullOrEmpty(prefix) ? prop.Name : $"{prefix}.{prop.Name}";
 
                 if (value == null)
                 {
@@ -114,11 +112,8 @@ public static class ObjectFlattener
                     // Рекурсивно обрабатываем вложенные объекты
                     foreach (var nested in Flatten(value, key, maxDepth - 1))
                     {
-                        // The nested object's properties merge into this level by bare name, e.g.
-                        // Address.City becomes "City", and a clash with an outer property of the
-                        // same name overwrites it.
-                        var cleanKey = nested.Key.Replace(key + ".", "");
-                        result[cleanKey] = nested.Value;
+                        // The nested object's keys already carry their path, e.g. "Address.City".
+                        result[nested.Key] = nested.Value;
                     }
                 }
             }

@@ -68,4 +68,36 @@ public class AuditContextTests
         var context = Assert.Single(await fixture.PublishedAsync()).Context.AdditionalContext!;
         Assert.Equal((true, true), (context["covertClaimPresent"], context["hostCovertRequested"]));
     }
+
+    [Fact]
+    public async Task EndingAnInnerScope_GivesBackTheOuterOne()
+    {
+        using var fixture = new AuditFixture();
+        using (AuditContext.BeginScope("Outer"))
+        {
+            using (AuditContext.BeginScope("Inner"))
+            {
+            }
+            fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+            await fixture.Db.SaveChangesAsync();
+        }
+
+        Assert.Equal("Outer", Assert.Single(await fixture.PublishedAsync()).Action);
+    }
+
+    [Fact]
+    public async Task SubjectSetForTheAction_IsWrittenOnItsEntries()
+    {
+        using var fixture = new AuditFixture();
+        var subjectId = Guid.NewGuid();
+        using (AuditContext.BeginScope("Transfer"))
+        {
+            AuditContext.SetSubject(subjectId, "Bob");
+            fixture.Db.Customers.Add(new Customer { Name = "Alice" });
+            await fixture.Db.SaveChangesAsync();
+        }
+
+        var entry = Assert.Single(await fixture.PublishedAsync());
+        Assert.Equal((subjectId, "Bob"), (entry.SubjectId, entry.SubjectTitle));
+    }
 }

@@ -134,4 +134,30 @@ public class EntityAuditTests
         var entry = Assert.Single(await fixture.PublishedAsync());
         Assert.Equal((userId, "alice"), (entry.SubjectId, entry.SubjectTitle));
     }
+
+    [Fact]
+    public async Task NestedObjects_KeepTheirPropertyPath()
+    {
+        using var fixture = new AuditFixture();
+        fixture.Db.Orders.Add(new Order { Title = "T", Home = new Address { City = "A" }, Work = new Address { City = "B" } });
+        await fixture.Db.SaveChangesAsync();
+
+        var after = Assert.Single(await fixture.PublishedAsync()).Context.AfterEntity;
+        Assert.Equal(("A", "B"), (Value(after, "Home.City"), Value(after, "Work.City")));
+    }
+
+    [Fact]
+    public async Task ComplexValueToAndFromNull_GiveKeysOfTheSameShape()
+    {
+        using var fixture = new AuditFixture();
+        var order = new Order { Title = "T", Work = new Address { City = "B" } };
+        fixture.Db.Orders.Add(order);
+        await fixture.Db.SaveChangesAsync();
+        (order.Home, order.Work) = (new Address { City = "A" }, null);
+        await fixture.Db.SaveChangesAsync();
+
+        var update = Assert.Single(await fixture.PublishedAsync(), e => e.Action == "Update").Context;
+        Assert.Equal((null, "A"), (Value(update.BeforeEntity, "Home"), Value(update.AfterEntity, "Home.City")));
+        Assert.Equal(("B", null), (Value(update.BeforeEntity, "Work.City"), Value(update.AfterEntity, "Work")));
+    }
 }
