@@ -5,5 +5,6 @@ namespace Mitevex.Core.Auditing.Contracts;
 /// </summary>
 public enum AuditType
 {
-    SystemAction
+    SystemAction,
+    UserAction
 }

@@ -213,16 +213,7 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
             var httpContext = _httpContextAccessor?.HttpContext;
             if (httpContext != null)
             {
-                auditEntry.Context.HttpContext = new HttpContextInfo
-                {
-                    UserAgent = httpContext.Request.Headers["User-Agent"].FirstOrDefault(),
-                    RemoteIpAddress = httpContext.Request.Headers["X-Forwarded-For"].FirstOrDefault()
-                                      ?? httpContext.Connection.RemoteIpAddress?.ToString(),
-                    Method = httpContext.Request.Method,
-                    Path = httpContext.Request.Path.ToString(),
-                    QueryString = httpContext.Request.QueryString.ToString(),
-                    Headers = new Dictionary<string, string>()
-                };
+                auditEntry.Context.HttpContext = CreateHttpContextInfo(httpContext);
             }
         }
 
@@ -259,6 +250,20 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
         CovertAuditHelper.ApplyCovertSignals(auditEntry, _httpContextAccessor?.HttpContext, covertDetectionMode);
 
         return auditEntry;
+    }
+
+    internal static HttpContextInfo CreateHttpContextInfo(HttpContext httpContext)
+    {
+        return new HttpContextInfo
+        {
+            UserAgent = httpContext.Request.Headers["User-Agent"].FirstOrDefault(),
+            RemoteIpAddress = httpContext.Request.Headers["X-Forwarded-For"].FirstOrDefault()
+                              ?? httpContext.Connection.RemoteIpAddress?.ToString(),
+            Method = httpContext.Request.Method,
+            Path = httpContext.Request.Path.ToString(),
+            QueryString = httpContext.Request.QueryString.ToString(),
+            Headers = new Dictionary<string, string>()
+        };
     }
 
     private bool ShouldIgnoreProperty(Type entityType, string propertyName, AuditOptions options)
