@@ -122,9 +122,15 @@ public class AuditService(
             }
         }
 
+        var json = JsonSerializer.SerializeToElement(entity);
+        if (json.ValueKind != JsonValueKind.Object)
+        {
+            // Lists and values written as JSON text are not objects, so they are masked element by element.
+            return SanitizeJsonElement(json);
+        }
+
         var sanitizedEntry =
-            JsonSerializer.Deserialize<Dictionary<string, object?>>(
-                JsonSerializer.Serialize(entity),
+            json.Deserialize<Dictionary<string, object?>>(
                 new JsonSerializerOptions
                 {
                     WriteIndented = false
@@ -139,10 +145,22 @@ public class AuditService(
             {
                 sanitizedEntry[key] = "****";
             }
+            else if (sanitizedEntry?[key] is JsonElement nested)
+            {
+                // Nested objects and lists are masked at every depth.
+                sanitizedEntry[key] = SanitizeJsonElement(nested);
+            }
         }
 
         return sanitizedEntry;
     }
+
+    private object? SanitizeJsonElement(JsonElement element) => element.ValueKind switch
+    {
+        JsonValueKind.Object => SanitizeSensitiveData(element.Deserialize<Dictionary<string, object?>>()!),
+        JsonValueKind.Array => element.EnumerateArray().Select(SanitizeJsonElement).ToList(),
+        _ => element
+    };
 
     private bool IsSensitiveField(string fieldName)
     {

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Security.Claims;
 using Mitevex.Core.Auditing.Contracts;
 using Mitevex.Core.Auditing.Core;
@@ -112,13 +113,18 @@ public class EntityAuditTests
     }
 
     [Fact]
-    public async Task SensitiveProperty_IsMasked()
+    public async Task SensitiveFields_AreMaskedAtEveryDepthAndInLists()
     {
         using var fixture = new AuditFixture();
-        fixture.Db.Orders.Add(new Order { Title = "T", Password = "hunter2" });
-        await fixture.Db.SaveChangesAsync();
+        using (AuditContext.BeginScope("Register", new { Form = new { Login = new { Password = "hunter2" } }, Logins = new[] { new { Token = "hunter2" } } }))
+        {
+            fixture.Db.Orders.Add(new Order { Title = "T", Password = "hunter2" });
+            await fixture.Db.SaveChangesAsync();
+        }
 
-        Assert.Equal("****", Value(Assert.Single(await fixture.PublishedAsync()).Context.AfterEntity, "Password"));
+        var entry = Assert.Single(await fixture.PublishedAsync());
+        Assert.Equal("****", Value(entry.Context.AfterEntity, "Password"));
+        Assert.DoesNotContain("hunter2", JsonSerializer.Serialize(entry.Context));
     }
 
     [Fact]
