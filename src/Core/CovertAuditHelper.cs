@@ -21,7 +21,9 @@ public static class CovertAuditHelper
             return true;
         }
 
-        var fromJwt = TryGetJwtToken(httpContext);
+        // The token is read without signature validation, so it is looked at only once the host has
+        // authenticated the caller.
+        var fromJwt = httpContext.User?.Identity?.IsAuthenticated is true ? TryGetJwtToken(httpContext) : null;
         return fromJwt is not null && HasCovertClaim(fromJwt.Claims);
     }
 

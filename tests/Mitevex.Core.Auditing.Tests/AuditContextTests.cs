@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using Mitevex.Core.Auditing.Contracts;
 using Mitevex.Core.Auditing.Core;
 
@@ -53,6 +54,8 @@ public class AuditContextTests
         var payload = Convert.ToBase64String("{\"ppuv_covert\":true}"u8.ToArray()).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         fixture.HttpContext.Request.Headers.Authorization = $"Bearer eyJhbGciOiJub25lIn0.{payload}.";
 
+        Assert.False(CovertAuditHelper.IsCovertRequest(fixture.HttpContext, AuditCovertDetectionMode.Off));
+        fixture.HttpContext.User = new ClaimsPrincipal(new ClaimsIdentity("test"));
         Assert.True(CovertAuditHelper.IsCovertRequest(fixture.HttpContext, AuditCovertDetectionMode.Off));
         Assert.False(CovertAuditHelper.IsCovertRequest(fixture.HttpContext, AuditCovertDetectionMode.Host));
         CovertAuditHelper.SetCovertRequest(fixture.HttpContext);
