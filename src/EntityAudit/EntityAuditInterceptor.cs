@@ -21,6 +21,8 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
 {
     private readonly IHttpContextAccessor? _httpContextAccessor;
     private readonly AuditOptions? _options;
+    // Entries of added entities whose keys the database generates, kept per context until the save gives them their ids.
+    private readonly ConcurrentDictionary<DbContext, List<(EntityEntry Entry, AuditEntry AuditEntry)>> _pendingAdded = new();
 
     public EntityAuditInterceptor(IHttpContextAccessor? httpContextAccessor = null, AuditOptions? options = null)
     {
@@ -84,6 +86,46 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
         return base.SavingChanges(eventData, result);
     }
 
+    public override async ValueTask<int> SavedChangesAsync(SaveChangesCompletedEventData eventData, int result, CancellationToken cancellationToken = default)
+    {
+        await SendPendingAddedAsync(eventData.Context);
+        return await base.SavedChangesAsync(eventData, result, cancellationToken);
+    }
+
+    public override int SavedChanges(SaveChangesCompletedEventData eventData, int result)
+    {
+        SendPendingAddedAsync(eventData.Context).Wait();
+        return base.SavedChanges(eventData, result);
+    }
+
+    public override async Task SaveChangesFailedAsync(DbContextErrorEventData eventData, CancellationToken cancellationToken = default)
+    {
+        await SendPendingAddedAsync(eventData.Context);
+        await base.SaveChangesFailedAsync(eventData, cancellationToken);
+    }
+
+    public override void SaveChangesFailed(DbContextErrorEventData eventData)
+    {
+        SendPendingAddedAsync(eventData.Context).Wait();
+        base.SaveChangesFailed(eventData);
+    }
+
+    private async Task SendPendingAddedAsync(DbContext? context)
+    {
+        if (context == null || !_pendingAdded.TryRemove(context, out var pending))
+        {
+            return;
+        }
+
+        using var scope = _httpContextAccessor!.HttpContext!.RequestServices.CreateScope();
+        var auditService = scope.ServiceProvider.GetRequiredService<IAuditService>();
+        foreach (var (entry, auditEntry) in pending)
+        {
+            auditEntry.EntityId = GetEntityId(entry);
+            await auditService.SendAsync(auditEntry);
+        }
+    }
+
     private async Task ProcessAuditAsync(IAuditService auditService, DbContext context, AuditOptions? options = null)
     {
         var currentOptions = options ?? new AuditOptions();
@@ -108,7 +150,14 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
             var auditEntry = CreateAuditEntry(entry, currentOptions);
             if (auditEntry != null)
             {
-                await auditService.SendAsync(auditEntry);
+                if (entry.State == EntityState.Added && entry.Properties.Any(p => p.Metadata.IsPrimaryKey() && p.IsTemporary))
+                {
+                    _pendingAdded.GetOrAdd(context, _ => new()).Add((entry, auditEntry));
+                }
+                else
+                {
+                    await auditService.SendAsync(auditEntry);
+                }
                 if (actionContext != null)
                 {
                     // Marks the action context so later code can tell that entity-level entries
@@ -445,8 +494,7 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
         var key = entry.Metadata.FindPrimaryKey()?.Properties.FirstOrDefault();
         if (key != null)
         {
-            // For Added entities with store-generated keys this may still be a temporary or
-            // default value, since it is read before the save.
+            // For Added entities with store-generated keys this is read again after the save.
             return entry.Property(key.Name).CurrentValue?.ToString() ?? string.Empty;
         }
 

@@ -21,16 +21,17 @@ public sealed class AuditFixture : IDisposable
     private readonly ServiceProvider _provider;
     private readonly IServiceScope _scope;
 
-    public AuditFixture(Action<AuditOptions>? configure = null, Attach attach = Attach.AddEntityAuditInterceptor)
+    public AuditFixture(Action<AuditOptions>? configure = null, Attach attach = Attach.AddEntityAuditInterceptor,
+        Action<DbContextOptionsBuilder>? useDatabase = null)
     {
         var services = new ServiceCollection().AddLogging().AddHttpContextAccessor().AddFullAudit(configure);
         var database = Guid.NewGuid().ToString();
+        useDatabase ??= o => o.UseInMemoryDatabase(database);
         _ = attach switch
         {
-            Attach.AddEntityAuditToDbContext => services.ConfigureDbContext<TestDb>(o => o.UseInMemoryDatabase(database))
-                .AddEntityAuditToDbContext<TestDb>(),
-            Attach.AddDbContextWithAudit => services.AddDbContextWithAudit<TestDb>(o => o.UseInMemoryDatabase(database)),
-            _ => services.AddDbContext<TestDb>((sp, o) => o.UseInMemoryDatabase(database).AddEntityAuditInterceptor(sp)),
+            Attach.AddEntityAuditToDbContext => services.ConfigureDbContext<TestDb>(useDatabase).AddEntityAuditToDbContext<TestDb>(),
+            Attach.AddDbContextWithAudit => services.AddDbContextWithAudit<TestDb>(useDatabase),
+            _ => services.AddDbContext<TestDb>((sp, o) => useDatabase(o.AddEntityAuditInterceptor(sp))),
         };
         _provider = services.BuildServiceProvider();
         foreach (var hostedService in _provider.GetServices<IHostedService>())

@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using System.Security.Claims;
 using Mitevex.Core.Auditing.Contracts;
 using Mitevex.Core.Auditing.Core;
@@ -8,10 +10,16 @@ namespace Mitevex.Core.Auditing.Tests;
 
 public class EntityAuditTests
 {
-    [Fact]
-    public async Task CreateUpdateDelete_GiveEntriesWithBeforeAndAfterValues()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task CreateUpdateDelete_GiveEntriesWithBeforeAndAfterValues(bool databaseGeneratesKeys)
     {
-        using var fixture = new AuditFixture();
+        // SQLite gives an added entity a temporary key until the save writes the real one.
+        using var connection = new SqliteConnection("DataSource=:memory:");
+        connection.Open();
+        using var fixture = databaseGeneratesKeys ? new AuditFixture(useDatabase: o => o.UseSqlite(connection)) : new AuditFixture();
+        fixture.Db.Database.EnsureCreated();
         var order = new Order { Title = "First", Note = "a" };
         fixture.Db.Orders.Add(order);
         await fixture.Db.SaveChangesAsync();
