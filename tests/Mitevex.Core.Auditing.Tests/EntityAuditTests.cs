@@ -153,11 +153,13 @@ public class EntityAuditTests
     public async Task NestedObjects_KeepTheirPropertyPath()
     {
         using var fixture = new AuditFixture();
-        fixture.Db.Orders.Add(new Order { Title = "T", Home = new Address { City = "A" }, Work = new Address { City = "B" } });
+        fixture.Db.Orders.Add(new Order { Title = "T", Home = new Address { City = "A" }, Work = new Address { City = "B" },
+            Stops = [new Address { City = "C" }, new Address { City = "D" }] });
         await fixture.Db.SaveChangesAsync();
 
         var after = Assert.Single(await fixture.PublishedAsync()).Context.AfterEntity;
         Assert.Equal(("A", "B"), (Value(after, "Home.City"), Value(after, "Work.City")));
+        Assert.Equal(("C", "D"), (Value(after, "Stops[0].City"), Value(after, "Stops[1].City")));
     }
 
     [Fact]

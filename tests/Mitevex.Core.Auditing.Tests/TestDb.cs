@@ -36,6 +36,7 @@ public class Order
     public string? Comment { get; set; }
     public Address? Home { get; set; }
     public Address? Work { get; set; }
+    public List<Address>? Stops { get; set; }
 }
 
 public class TestDb(DbContextOptions<TestDb> options) : DbContext(options)
@@ -46,11 +47,12 @@ public class TestDb(DbContextOptions<TestDb> options) : DbContext(options)
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<Order>().Property(o => o.Home).HasConversion(a => ToJson(a), s => FromJson(s));
-        modelBuilder.Entity<Order>().Property(o => o.Work).HasConversion(a => ToJson(a), s => FromJson(s));
+        modelBuilder.Entity<Order>().Property(o => o.Home).HasConversion(a => ToJson(a), s => FromJson<Address>(s));
+        modelBuilder.Entity<Order>().Property(o => o.Work).HasConversion(a => ToJson(a), s => FromJson<Address>(s));
+        modelBuilder.Entity<Order>().Property(o => o.Stops).HasConversion(a => ToJson(a), s => FromJson<List<Address>>(s));
     }
 
-    private static string ToJson(Address? address) => JsonSerializer.Serialize(address);
+    private static string ToJson<T>(T value) => JsonSerializer.Serialize(value);
 
-    private static Address? FromJson(string json) => JsonSerializer.Deserialize<Address>(json);
+    private static T? FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json);
 }
