@@ -26,6 +26,8 @@ public sealed class InMemoryAuditDedupStore : IAuditDedupStore
             },
             (_, existing) =>
             {
+                // The add factory may have run first and lost the race to another caller.
+                isFirst = false;
                 if (existing > now)
                     return existing;
 
