@@ -125,7 +125,8 @@ public class AuditService(
         var json = JsonSerializer.SerializeToElement(entity);
         if (json.ValueKind != JsonValueKind.Object)
         {
-            // Lists and values written as JSON text are not objects, so they are masked element by element.
+            // Lists and values written as JSON text are not objects, so they are masked element by
+            // element.
             return SanitizeJsonElement(json);
         }
 

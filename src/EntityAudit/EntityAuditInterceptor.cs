@@ -21,7 +21,8 @@ public class EntityAuditInterceptor : SaveChangesInterceptor
 {
     private readonly IHttpContextAccessor? _httpContextAccessor;
     private readonly AuditOptions? _options;
-    // Entries of added entities whose keys the database generates, kept per context until the save gives them their ids.
+    // Entries of added entities whose keys the database generates, kept per context until the save
+    // gives them their ids.
     private readonly ConcurrentDictionary<DbContext, List<(EntityEntry Entry, AuditEntry AuditEntry)>> _pendingAdded = new();
 
     public EntityAuditInterceptor(IHttpContextAccessor? httpContextAccessor = null, AuditOptions? options = null)
