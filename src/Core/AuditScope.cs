@@ -3,7 +3,7 @@ using Mitevex.Core.Auditing.Contracts;
 namespace Mitevex.Core.Auditing.Core;
 
 /// <summary>
-/// ICU2: Scope для сущности аудита (using блок)
+/// Scope для сущности аудита (using блок)
 /// </summary>
 internal class AuditScope(AuditContextData? outer) : IDisposable
 {
