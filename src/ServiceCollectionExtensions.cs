@@ -30,24 +30,24 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(options);
 
         // Регистрация в памяти очереди аудита
-        services.AddSingleton<Queues.IAuditQueue, Queues.AuditQueue>();
+        services.AddSingleton<IAuditQueue, AuditQueue>();
 
         // Регистрация IKafkaProducer на основе очереди
         services.AddSingleton<IKafkaProducer>(provider =>
-            new Core.QueueProducer(provider.GetRequiredService<Queues.IAuditQueue>()));
+            new QueueProducer(provider.GetRequiredService<IAuditQueue>()));
 
         // Регистрация IAuditPublisher для обработки из очереди
-        services.AddSingleton<IAuditPublisher, Core.InMemoryAuditPublisher>();
+        services.AddSingleton<IAuditPublisher, InMemoryAuditPublisher>();
 
         // Регистрация фонового сервиса для обработки аудита из очереди
-        services.AddHostedService<Queues.AuditProcessingHostedService>();
+        services.AddHostedService<AuditProcessingHostedService>();
 
         // Scoped, so each request or DbContext scope gets its own audit service and current user.
-        services.AddScoped<IAuditService, Core.AuditService>();
-        services.AddScoped<ICurrentUserService, Core.CurrentUserService>();
+        services.AddScoped<IAuditService, AuditService>();
+        services.AddScoped<ICurrentUserService, CurrentUserService>();
 
         // Регистрация дедуп-сервиса сущностей для производительности
-        services.AddSingleton<IAuditDedupStore, Core.InMemoryAuditDedupStore>();
+        services.AddSingleton<IAuditDedupStore, InMemoryAuditDedupStore>();
 
         // Calling this twice registers the queue, publisher and hosted service twice; AddFullAudit
         // already calls it.

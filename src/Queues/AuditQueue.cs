@@ -13,8 +13,8 @@ public class AuditQueue : IAuditQueue, IDisposable
     /// The semaphore count tracks the number of enqueued items, one Release per Enqueue and one
     /// Wait per Dequeue.
     /// </summary>
-    private readonly System.Collections.Concurrent.ConcurrentQueue<AuditQueueItem> _queue = new();
-    private readonly System.Threading.SemaphoreSlim _semaphore = new(0);
+    private readonly ConcurrentQueue<AuditQueueItem> _queue = new();
+    private readonly SemaphoreSlim _semaphore = new(0);
 
     /// <summary>
     /// Добавляет событие в очередь
