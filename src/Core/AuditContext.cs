@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Mitevex.Core.Auditing.Contracts;
 using Mitevex.Core.Tracing;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 
 namespace Mitevex.Core.Auditing.Core;
 
